@@ -238,6 +238,7 @@ namespace LoopExample
 			}
 			using (SDK sdk = SDK.CreateSDK("X2 Server"))
 			{
+				sdk.NotifyApplianceHandlers += NotifyAppliance;
 				Console.WriteLine("Version: " + VERSION);
 				_mta = sdk.CreateMTA();
 				// All handlers are attached and subscriptions made before Connect, so they are in

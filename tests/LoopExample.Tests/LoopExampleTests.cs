@@ -198,6 +198,16 @@ namespace LoopExample.Tests
 		}
 
 		[Fact]
+		public void ApplianceIsReportedOnConnecting()
+		{
+			using (Running server = Server())
+			using (Running program = Program())
+			{
+				program.Until(@"^\[MDP_NOTIFY_NEW]: name='TimingServer', release='\d+(\.\d+)+'$", @"^Appliance found: \{""Name"":""TimingServer"",""ReleaseName"":");
+			}
+		}
+
+		[Fact]
 		public void ResendReplaysThePassingsSinceTheLastClear()
 		{
 			using (Running server = Server())
