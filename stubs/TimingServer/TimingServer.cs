@@ -21,7 +21,7 @@ namespace TimingServer
 		/// <summary>
 		/// The records that README.md lists.
 		/// </summary>
-		private const string Format = @"^(loop \d+ \S+ .+|passing \d+ \d+ -?[\d.]+ \d+|looptrigger \d+ -?[\d.]+|loopstatus \d+ -?[\d.]+|passingtrigger \d+ \S+)$";
+		private const string Format = @"^(loop \d+ \S+ .+|passing \d+ \d+ -?\d+(\.\d+)? \d+|looptrigger \d+ -?\d+(\.\d+)?|loopstatus \d+ -?\d+(\.\d+)?|passingtrigger \d+ \S+)$";
 
 		private static readonly List<string> _records = new List<string>();
 
@@ -86,6 +86,7 @@ namespace TimingServer
 						writer.WriteLine("fail");
 						return;
 					}
+					// Under the lock, no record is missed or sent twice between the held ones and the live ones.
 					lock (_records)
 					{
 						AssemblyName server = Assembly.GetExecutingAssembly().GetName();
