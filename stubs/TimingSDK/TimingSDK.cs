@@ -237,6 +237,7 @@ namespace MylapsSDK
 				using (TcpClient client = Open())
 				{
 					StreamReader reader = Login(client, request);
+					// The reply; after a refused login, Stored finds no "end".
 					reader.ReadLine();
 					List<Passing> passings = Stored(reader).Select(record => new Passing { Fields = record.Split(' ') }).ToList();
 					_sdk.Post(() => Current(eventData.PassingContainer, passings, eventData));
