@@ -306,8 +306,7 @@ namespace LoopExample
 							// and attaches NotifyPassing, so replayed passings print through the
 							// same path as live ones; repeating the command creates another
 							// stream.
-							DateTime uTCTimeAsDateTime = _mta.GetUTCTimeAsDateTime();
-							EventData resendEventData = _mta.CreateEventDataResend(dateTime, uTCTimeAsDateTime);
+							EventData resendEventData = _mta.CreateEventDataResend(dateTime, _mta.GetUTCTimeAsDateTime());
 							resendEventData.PassingContainer.NotifyHandlers += NotifyPassing;
 							resendEventData.SubscribeToEventData(MTAEVENTDATA.MTA_PASSING, uint.MaxValue);
 						}
