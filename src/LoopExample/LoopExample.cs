@@ -261,7 +261,7 @@ namespace LoopExample
 				bool running = true;
 				// Start of the resend window: 2880 minutes is 48 hours before the MTA's current
 				// UTC time, so a resend before any clear covers the last two days.
-				DateTime dateTime = _mta.GetUTCTimeAsDateTime() - TimeSpan.FromMinutes(2880.0);
+				DateTime resendStart = _mta.GetUTCTimeAsDateTime() - TimeSpan.FromMinutes(2880.0);
 				// Pumps the SDK message queue in the background so the main thread can block on
 				// ReadLine; each call waits up to 100 ms, so the loop sees running go false soon
 				// after quit.
@@ -297,7 +297,7 @@ namespace LoopExample
 							Console.WriteLine("Connection State Message: Clearing passings (Setting passing 'beginning of time' to 'now')");
 							// Moves the resend window's start to now, so a later resend covers
 							// only passings after this point.
-							dateTime = _mta.GetUTCTimeAsDateTime();
+							resendStart = _mta.GetUTCTimeAsDateTime();
 						}
 						if (text == "resend")
 						{
@@ -306,7 +306,7 @@ namespace LoopExample
 							// and attaches NotifyPassing, so replayed passings print through the
 							// same path as live ones; repeating the command creates another
 							// stream.
-							EventData resendEventData = _mta.CreateEventDataResend(dateTime, _mta.GetUTCTimeAsDateTime());
+							EventData resendEventData = _mta.CreateEventDataResend(resendStart, _mta.GetUTCTimeAsDateTime());
 							resendEventData.PassingContainer.NotifyHandlers += NotifyPassing;
 							resendEventData.SubscribeToEventData(MTAEVENTDATA.MTA_PASSING, uint.MaxValue);
 						}
