@@ -275,31 +275,31 @@ namespace LoopExample
 				thread.Start();
 				while (running)
 				{
-					string text;
+					string command;
 					// Commands are matched exactly and case-sensitively; any other text is only
 					// echoed back.
 					do
 					{
-						text = Console.ReadLine();
-						Console.WriteLine("Connection State Message: Received command '{0}'", text);
-						if (text == "quit")
+						command = Console.ReadLine();
+						Console.WriteLine("Connection State Message: Received command '{0}'", command);
+						if (command == "quit")
 						{
 							Console.WriteLine("Connection State Message: Initiating 'quit' command");
 							running = false;
 						}
-						if (text == "loops")
+						if (command == "loops")
 						{
 							Console.WriteLine("Connection State Message: Initiating 'loops' command");
 							PrintLoops(_mta);
 						}
-						if (text == "clear")
+						if (command == "clear")
 						{
 							Console.WriteLine("Connection State Message: Clearing passings (Setting passing 'beginning of time' to 'now')");
 							// Moves the resend window's start to now, so a later resend covers
 							// only passings after this point.
 							resendStart = _mta.GetUTCTimeAsDateTime();
 						}
-						if (text == "resend")
+						if (command == "resend")
 						{
 							Console.WriteLine("Connection State Message: Initiating 'resend' command");
 							// Each resend creates a new resend stream from the stored start to now
@@ -311,7 +311,7 @@ namespace LoopExample
 							resendEventData.SubscribeToEventData(MTAEVENTDATA.MTA_PASSING, uint.MaxValue);
 						}
 					}
-					while (text != null && running);
+					while (command != null && running);
 				}
 				// Stops the pump thread before the using block disposes the SDK.
 				thread.Abort();
